@@ -491,7 +491,7 @@ namespace PRIDALIN.DBPatch
                 {
                     // With a start number given, the whole sheet is read with no version filter
                     // and no sheet password.
-                    dataRead = SpreadSheets.RetrieveDataFromSpreadSheet(sheetpath, "DBPatchUpdate", String.Empty, new string[] { "F1", "F2", "F3", "F4", "F5", "F6", "F7", "F8", "F9", "F10", "F11", "F12", "F13", "F14", "F15", "F16", "F17", "F18", "F19", "F22," }, 0, String.Empty, false);
+                    dataRead = SpreadSheets.RetrieveDataFromSpreadSheet(sheetpath, "DBPatchUpdate", String.Empty, new string[] { "F1", "F2", "F3", "F4", "F5", "F6", "F7", "F8", "F9", "F10", "F11", "F12", "F13", "F14", "F15", "F16", "F17", "F18", "F19", "F22" }, 0, String.Empty, false);
                     spreadsheetrowcount = dataRead.Rows.Count;
                 }
                 dBPatchDetailLogList = new List<DBPatchLog>();
