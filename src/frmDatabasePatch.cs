@@ -341,7 +341,7 @@ namespace PRIDALIN.DBPatch
                                             this.Invoke(new MethodInvoker(() =>
                                             {
                                                 lstStatus.SelectedIndex = lstStatus.Items.Count - 1;
-                                                lstStatus.Text += status;
+                                                lstStatus.Items[lstStatus.Items.Count - 1] += status;
                                             }));
                                         }
                                         else
@@ -519,7 +519,7 @@ namespace PRIDALIN.DBPatch
                             if (!bisManageSoftware)
                             {
                                 databaseobject.Schema = (dr["Schema"]).ToString();
-                                CreateSchemaIfNotExists(sqlconnect, databaseobject.Schema);
+                                CreateSchemaIfNotExists(sqlconnect, sqltransact, databaseobject.Schema);
                             }
 
                             string dbpatchid = (dr["DBPatchID"]).ToString();//database patch id current
@@ -789,7 +789,7 @@ namespace PRIDALIN.DBPatch
             // becomes 1.
             versionno = versionno + 1;//increment by 1
         }
-        static void CreateSchemaIfNotExists(SqlConnection sqlconnect, string schema)
+        static void CreateSchemaIfNotExists(SqlConnection sqlconnect, SqlTransaction sqltransact, string schema)
         {
             try
             {
@@ -800,7 +800,7 @@ namespace PRIDALIN.DBPatch
                                         "DECLARE @createschema nvarchar(max) = N'CREATE SCHEMA ' + QUOTENAME(@schema) + N' AUTHORIZATION [dbo]';\r\n" +
                                         "EXEC (@createschema)\r\n" +
                                     "END;";
-                SqlCommand cmd = new SqlCommand(sqlquery, sqlconnect);
+                SqlCommand cmd = new SqlCommand(sqlquery, sqlconnect, sqltransact);
                 cmd.Parameters.AddWithValue("@schema", schema ?? string.Empty);
                 cmd.ExecuteNonQuery();
             }
