@@ -84,6 +84,9 @@ namespace PRIDALIN.DBPatch
                 }
                 else
                 {
+                    // The worker's first Invoke needs the window's handle, which Show would
+                    // create only after the constructor returns.
+                    this.CreateHandle();
                     backgroundWorker1.RunWorkerAsync(databaseInfo);
                     // This is set after RunWorkerAsync returns, which happens before the work
                     // finishes.
