@@ -77,17 +77,18 @@ namespace PRIDALIN.DBPatch
                 table.Columns.Add(k < names.Length ? names[k] : "F" + (k + 1), typeof(string));
             }
             Dictionary<string, object> parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string, ExpressionFunction> functions = new Dictionary<string, ExpressionFunction>(StringComparer.OrdinalIgnoreCase)
+            Expression expression = null;
+            if (!string.IsNullOrWhiteSpace(filter))
             {
-                { "CINT", args => Convert.ToInt32(Convert.ToDouble(args.Evaluate(0), CultureInfo.InvariantCulture)) },
-                { "CDBL", args => Convert.ToDouble(args.Evaluate(0), CultureInfo.InvariantCulture) },
-                { "IIF", args => Convert.ToBoolean(args.Evaluate(0)) ? args.Evaluate(1) : args.Evaluate(2) },
-                { "ISNUMERIC", args => double.TryParse(Convert.ToString(args.Evaluate(0), CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out double number) },
-                { "ISNULL", args => args.Evaluate(0) == null }
-            };
-            Expression expression = string.IsNullOrWhiteSpace(filter) ? null : new Expression(filter, new ExpressionContext(parameters, null, functions, null, null));
-            if (expression != null)
-            {
+                Dictionary<string, ExpressionFunction> functions = new Dictionary<string, ExpressionFunction>(StringComparer.OrdinalIgnoreCase)
+                {
+                    { "CINT", args => Convert.ToInt32(Convert.ToDouble(args.Evaluate(0), CultureInfo.InvariantCulture)) },
+                    { "CDBL", args => Convert.ToDouble(args.Evaluate(0), CultureInfo.InvariantCulture) },
+                    { "IIF", args => Convert.ToBoolean(args.Evaluate(0)) ? args.Evaluate(1) : args.Evaluate(2) },
+                    { "ISNUMERIC", args => double.TryParse(Convert.ToString(args.Evaluate(0), CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out double number) },
+                    { "ISNULL", args => args.Evaluate(0) == null }
+                };
+                expression = new Expression(filter, new ExpressionContext(parameters, null, functions, null, null));
                 // A blank cell is a null parameter, as Jet's Null.
                 expression.Options = ExpressionOptions.AllowNullParameter | ExpressionOptions.CaseInsensitiveStringComparer;
             }
