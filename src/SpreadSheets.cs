@@ -33,10 +33,7 @@ namespace PRIDALIN.DBPatch
             try
             {
                 Biff8EncryptionKey.CurrentUserPassword = string.IsNullOrEmpty(password) ? null : password;
-                using (FileStream stream = File.OpenRead(path))
-                {
-                    workbook = new HSSFWorkbook(stream);
-                }
+                workbook = OpenWorkbook(path);
             }
             catch (Exception)
             {
@@ -123,11 +120,7 @@ namespace PRIDALIN.DBPatch
         {
             Match command = Regex.Match(commandquery, @"UPDATE\s+\[(?<sheet>[^\]]+?)\$?\]\s+SET\s+(?<set>.*)\s+WHERE\s+(?<where>.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             Regex assignment = new Regex(@"\[(?<col>[^\]]+)\]\s*=\s*(?:'(?<text>(?:[^']|'')*)'|(?<number>[^,\s]+))");
-            HSSFWorkbook workbook;
-            using (FileStream stream = File.OpenRead(path))
-            {
-                workbook = new HSSFWorkbook(stream);
-            }
+            HSSFWorkbook workbook = OpenWorkbook(path);
             ISheet sheet = workbook.GetSheet(command.Groups["sheet"].Value);
             DataFormatter formatter = new DataFormatter();
             IRow header = sheet.GetRow(0);
@@ -159,6 +152,14 @@ namespace PRIDALIN.DBPatch
             using (FileStream stream = File.Create(path))
             {
                 workbook.Write(stream);
+            }
+        }
+
+        private static HSSFWorkbook OpenWorkbook(string path)
+        {
+            using (FileStream stream = File.OpenRead(path))
+            {
+                return new HSSFWorkbook(stream);
             }
         }
 

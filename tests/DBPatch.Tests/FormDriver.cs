@@ -35,7 +35,7 @@ namespace PRIDALIN.DBPatch.Tests
             DatabaseSetting.Databasename = null;
             DatabaseSetting.Mode = "databasepatch";
             Database.IsTest = false;
-            Dispose();
+            RemoveFiles();
             CopyFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GenerateScript"), Beside("GenerateScript"));
             this.Boxes = new MessageBoxes();
         }
@@ -49,6 +49,11 @@ namespace PRIDALIN.DBPatch.Tests
         {
             this.Boxes?.Dispose();
             this.servers.ForEach(s => s.Stop());
+            RemoveFiles();
+        }
+
+        private static void RemoveFiles()
+        {
             foreach (string name in files)
             {
                 if (Directory.Exists(Beside(name)))
