@@ -432,6 +432,9 @@ namespace PRIDALIN.DBPatch
         private int ExecuteDBPatchQuery(DoWorkEventArgs e, SqlConnection sqlconnect)
         {
             int spreadsheetrowcount = 0;
+            // The flag is kept for this database alone, and an earlier database's error is added
+            // back at the end.
+            bool bearliererror = this.bWithError;
             this.bWithError = false;
             int result = 0;
             try
@@ -474,9 +477,10 @@ namespace PRIDALIN.DBPatch
                         dataRead = SpreadSheets.RetrieveDataFromSpreadSheet(sheetpath, "DBPatchUpdate", strfilter, null, 0, sheetpassword, true);
                     }
                     // A null table means the sheet could not be read. The run is cancelled without
-                    // writing a version record.
+                    // writing a version record, and reported as an error.
                     if (dataRead == null)
                     {
+                        this.bWithError = true;
                         e.Cancel = true;
                         return 0;
                     }
@@ -649,10 +653,12 @@ namespace PRIDALIN.DBPatch
             catch (Exception ex)
             {
                 AddToListBox(ex.Message);
+                this.bWithError = true;
                 return result;
             }
             finally
             {
+                this.bWithError = this.bWithError || bearliererror;
 
                 // CreateText overwrites the file on each call. messagelog is reset only once per
                 // run in UpdateDatabase, so the file holds the messages for every database

@@ -65,14 +65,34 @@ namespace PRIDALIN.DBPatch.Tests
         [Fact]
         public void Update_AFailingScriptRollsBackAndRecordsNoVersion()
         {
-            Write("Script/StoredProcedure/spEmp.pridalin", "RAISERROR('spEmp is broken', 16, 1)");
-            using (frmDatabasePatch form = Update("HR_A"))
+            Write("Script/Table/Emp.pridalin", "RAISERROR('Emp is broken', 16, 1)");
+            Record("HR_B", 1);
+            using (frmDatabasePatch form = Update("HR_A", "HR_B"))
             {
                 Assert.Contains("[HR_A] ROLLBACK", Log("HR_A"));
                 Assert.Empty(this.server.Engine.Rows("HR_A", "admin.DBVersionUpdate"));
-                Assert.StartsWith("spEmp is broken", (string)this.server.Engine.Rows("HR_A", "admin.DBPatchLog").Last()["Status"]);
-                Assert.Contains(Status(form), l => l.StartsWith("[Error executing Stored Procedure on DBPatchId 3]: spEmp is broken"));
+                Assert.StartsWith("Emp is broken", (string)this.server.Engine.Rows("HR_A", "admin.DBPatchLog").Last()["Status"]);
+                Assert.Contains(Status(form), l => l.StartsWith("[Error executing Create Table on DBPatchId 1]: Emp is broken"));
+                // The later database still gets its patch, and the earlier failure is still reported.
+                Assert.Equal(2, this.server.Engine.Rows("HR_B", "admin.DBVersionUpdate").Last()["VersionNo"]);
                 Assert.StartsWith("Update process completed with error!", Boxes.Texts.Last());
+            }
+        }
+
+        [Fact]
+        public void Update_ReportsASheetThatCannotBeReadAsAnError()
+        {
+            File.Delete(Beside("DBPatchUpdates.xls"));
+            using (Update("HR_A"))
+            {
+                Assert.StartsWith("Update process completed with error!", Boxes.Texts.Last());
+            }
+            Database.IsTest = true;
+            this.start = "2";
+            using (Update("HR_B"))
+            {
+                Assert.Equal(2, Boxes.Texts.Count(t => t.StartsWith("Update process completed with error!")));
+                Assert.Empty(this.server.Engine.Rows("HR_B", "admin.DBVersionUpdate"));
             }
         }
 
