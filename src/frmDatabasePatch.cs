@@ -136,9 +136,12 @@ namespace PRIDALIN.DBPatch
             * 100);
             // The text is drawn straight onto the control and lasts only until the bar next
             // repaints.
-            progressBar1.CreateGraphics().DrawString(progressPercentage.ToString() + "%",
-            new Font("Arial", (float)8.25, FontStyle.Regular), Brushes.White, new 
-            PointF(progressBar1.Width / 2 - 10, progressBar1.Height / 2 - 7));
+            using (Graphics graphics = progressBar1.CreateGraphics())
+            using (Font font = new Font("Arial", (float)8.25, FontStyle.Regular))
+            {
+                graphics.DrawString(progressPercentage.ToString() + "%", font, Brushes.White, new
+                PointF(progressBar1.Width / 2 - 10, progressBar1.Height / 2 - 7));
+            }
         }
 
         private void btnClose_Click(object sender, EventArgs e)
@@ -169,7 +172,8 @@ namespace PRIDALIN.DBPatch
         private void btnRefreshServer_Click(object sender, EventArgs e)
         {
             this.Cursor = Cursors.WaitCursor;
-            // Each click appends the servers found again, without clearing earlier entries.
+            // Each click replaces the servers found before.
+            cmbServer.Items.Clear();
             cmbServer.Items.AddRange(Database.LoadServers().ToArray());
             cmbServer.DroppedDown = true;
             this.Cursor = Cursors.Default;
@@ -502,6 +506,7 @@ namespace PRIDALIN.DBPatch
                     spreadsheetrowcount = dataRead.Rows.Count;
                 }
                 dBPatchDetailLogList = new List<DBPatchLog>();
+                List<string> sheetupdates = new List<string>();
                 // All rows for one database run in this single transaction and commit together
                 // after the last row.
                 SqlTransaction sqltransact = sqlconnect.BeginTransaction(IsolationLevel.ReadUncommitted);
@@ -516,10 +521,13 @@ namespace PRIDALIN.DBPatch
                         {
                             DatabaseObject databaseobject = new DatabaseObject();
                             version = dr["Version"].ToString();
-                            // Rows with a blank Version are skipped, and version keeps the last
-                            // non-blank value, which is what gets recorded after the commit.
+                            // Rows with a blank Version are skipped, still counted and advancing
+                            // the progress bar, and version keeps the last non-blank value, which
+                            // is what gets recorded after the commit.
                             if (string.IsNullOrWhiteSpace(version))//if version is blank
                             {
+                                backgroundWorker1.ReportProgress(row * 100 / spreadsheetrowcount);
+                                row++;
                                 continue;
                             }
 
@@ -532,7 +540,8 @@ namespace PRIDALIN.DBPatch
                             string dbpatchid = (dr["DBPatchID"]).ToString();//database patch id current
                             string cmdupdatestatus = string.Empty;
                             string path = Application.StartupPath + "\\Script\\";//scriptpath
-                            string status = string.Empty;
+                            // The row's Update Status (F22), the last column of either read.
+                            string status = (dr[dr.Table.Columns.Count - 1]).ToString();
                             // The header name includes the trailing space. Every column after
                             // Schema and before "Update Date " is treated as a script column, in
                             // sheet order. If the header is not found, IndexOf gives -1 and no
@@ -599,10 +608,10 @@ namespace PRIDALIN.DBPatch
                                             ", [Status] = " + WrapQuote(cmdupdatestatus.Replace("\n", String.Empty)) +
                                             " WHERE [DBPatchID] = " + dbpatchid.ToLower();
                             }
-                            // The sheet is updated row by row, outside the database transaction,
-                            // so these cells stay changed even if the transaction is later rolled
-                            // back.
-                            SpreadSheets.UpdateCellValue(sheetpath, commandquery);
+                            // The sheet rows are written only once the transaction is committed
+                            // and the version recorded, so a rolled-back run leaves them as they
+                            // were.
+                            sheetupdates.Add(commandquery);
                         }
                         backgroundWorker1.ReportProgress(row * 100 / spreadsheetrowcount);
                         row++;
@@ -639,6 +648,10 @@ namespace PRIDALIN.DBPatch
                         cmd.Parameters.AddWithValue("@systemversion", Convert.ToString(DatabaseSetting.SystemVersion) ?? string.Empty);
                         cmd.Parameters.AddWithValue("@mode", Convert.ToString(DatabaseSetting.Mode) ?? string.Empty);
                         cmd.ExecuteNonQuery();
+                        foreach (string sheetupdate in sheetupdates)
+                        {
+                            SpreadSheets.UpdateCellValue(sheetpath, sheetupdate);
+                        }
                     }
                     if (dBPatchDetailLogList.Count > 0)
                     {
