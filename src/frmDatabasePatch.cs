@@ -453,12 +453,12 @@ namespace PRIDALIN.DBPatch
                 // Text that is empty or not numeric leaves startdbpatchid at 0, which selects the
                 // version-lookup path below.
                 int.TryParse(this.txtStart.Text, out startdbpatchid);
-                bool bisManageSoftware = DatabaseSetting.Mode == "updatedata";
+                bool bisUpdateData = DatabaseSetting.Mode == "updatedata";
                 if (DatabaseSetting.Mode == "databasepatch")
                 {
                     sheetpath = Application.StartupPath + "\\DBPatchUpdates.xls";
                 }
-                else if (bisManageSoftware)
+                else if (bisUpdateData)
                 {
                     sheetpath = Application.StartupPath + "\\UpdateDataPatch.xls";
                 }
@@ -531,7 +531,7 @@ namespace PRIDALIN.DBPatch
                                 continue;
                             }
 
-                            if (!bisManageSoftware)
+                            if (!bisUpdateData)
                             {
                                 databaseobject.Schema = (dr["Schema"]).ToString();
                                 CreateSchemaIfNotExists(sqlconnect, sqltransact, databaseobject.Schema);
@@ -546,13 +546,13 @@ namespace PRIDALIN.DBPatch
                             // Schema and before "Update Date " is treated as a script column, in
                             // sheet order. If the header is not found, IndexOf gives -1 and no
                             // script column runs for the row.
-                            int updatedate = dr.Table.Columns.IndexOf("Update Date ");
+                            int updatedateIndex = dr.Table.Columns.IndexOf("Update Date ");
                             int schemaIndex = dr.Table.Columns.IndexOf("Schema") + 1;
-                            for (int collection = schemaIndex; collection < updatedate; collection++)
+                            for (int col = schemaIndex; col < updatedateIndex; col++)
                             {
-                                databaseobject.CommandQuery = (dr[collection]).ToString();
+                                databaseobject.CommandQuery = (dr[col]).ToString();
                                 databaseobject.DBVersion = dr["Version"].ToString();
-                                databaseobject.ObjectName = dr.Table.Columns[collection].ColumnName;
+                                databaseobject.ObjectName = dr.Table.Columns[col].ColumnName;
                                 if (!String.IsNullOrWhiteSpace(databaseobject.CommandQuery.ToString()))
                                 {
                                     string execstatus = string.Empty;
@@ -562,10 +562,10 @@ namespace PRIDALIN.DBPatch
                                         AddToListBox(string.Format("Executing {0} script at DBPatch ID {1}...", databaseobject.ObjectName, dbpatchid));
                                         // The column header selects how the cell text becomes SQL.
                                         // See GetScriptFromTemplate.
-                                        string Scriptexc = GetScriptFromTemplate(databaseobject, path, collection);
+                                        string scriptexc = GetScriptFromTemplate(databaseobject, path, col);
                                         System.Diagnostics.Stopwatch stopWatch = new System.Diagnostics.Stopwatch();
                                         stopWatch.Start();
-                                        execstatus = Database.ExecuteSQLQuery(sqlconnect,Scriptexc,sqltransact);
+                                        execstatus = Database.ExecuteSQLQuery(sqlconnect,scriptexc,sqltransact);
                                         stopWatch.Stop();
                                         databaseobject.Duration = (decimal)stopWatch.Elapsed.TotalSeconds;
                                         cmdupdatestatus += cmddbobject + ": " + execstatus + "\n";
@@ -584,7 +584,7 @@ namespace PRIDALIN.DBPatch
                                     {
                                         // A log entry is added for failures as well as successes,
                                         // carrying the error message as its status.
-                                        dBPatchDetailLogList.Add(AddLogToDatabase(databaseobject, dbpatchid, collection, execstatus));
+                                        dBPatchDetailLogList.Add(AddLogToDatabase(databaseobject, dbpatchid, col, execstatus));
                                     }
                                 }
                             }
