@@ -132,12 +132,12 @@ namespace PRIDALIN.DBPatch
             progressBar1.Value = e.ProgressPercentage;
             // The percentage is relative to Maximum. With the default Maximum of 100 it equals
             // Value.
-            int progressPercentage = (int)(((double)progressBar1.Value / (double)progressBar1.Maximum)
+            int progressPercentage = (int)(((double)progressBar1.Value / progressBar1.Maximum)
             * 100);
             // The text is drawn straight onto the control and lasts only until the bar next
             // repaints.
             using (Graphics graphics = progressBar1.CreateGraphics())
-            using (Font font = new Font("Arial", (float)8.25, FontStyle.Regular))
+            using (Font font = new Font("Arial", 8.25F, FontStyle.Regular))
             {
                 graphics.DrawString(progressPercentage.ToString() + "%", font, Brushes.White, new
                 PointF(progressBar1.Width / 2 - 10, progressBar1.Height / 2 - 7));
@@ -286,8 +286,7 @@ namespace PRIDALIN.DBPatch
             connectionBuilder.UserID = databaseInfo.UserName;
             connectionBuilder.Password = databaseInfo.Password;
             connectionBuilder.InitialCatalog = databasename;
-            string database = connectionBuilder.ConnectionString;
-            using (SqlConnection sqlconnect = new SqlConnection(database))
+            using (SqlConnection sqlconnect = new SqlConnection(connectionBuilder.ConnectionString))
             {
                 try
                 {
@@ -313,7 +312,6 @@ namespace PRIDALIN.DBPatch
                     }
                     else
                     {
-                        string commandquery = string.Empty;
                         string directorypath = Application.StartupPath + "\\" + dbName;
                         if (System.IO.Directory.Exists(directorypath))
                         {
@@ -440,7 +438,6 @@ namespace PRIDALIN.DBPatch
             // back at the end.
             bool bearliererror = this.bWithError;
             this.bWithError = false;
-            int result = 0;
             try
             {
                 SqlCommand cmd = new SqlCommand();
@@ -533,15 +530,15 @@ namespace PRIDALIN.DBPatch
 
                             if (!bisUpdateData)
                             {
-                                databaseobject.Schema = (dr["Schema"]).ToString();
+                                databaseobject.Schema = dr["Schema"].ToString();
                                 CreateSchemaIfNotExists(sqlconnect, sqltransact, databaseobject.Schema);
                             }
 
-                            string dbpatchid = (dr["DBPatchID"]).ToString();//database patch id current
+                            string dbpatchid = dr["DBPatchID"].ToString();//database patch id current
                             string cmdupdatestatus = string.Empty;
                             string path = Application.StartupPath + "\\Script\\";//scriptpath
                             // The row's Update Status (F22), the last column of either read.
-                            string status = (dr[dr.Table.Columns.Count - 1]).ToString();
+                            string status = dr[dr.Table.Columns.Count - 1].ToString();
                             // The header name includes the trailing space. Every column after
                             // Schema and before "Update Date " is treated as a script column, in
                             // sheet order. If the header is not found, IndexOf gives -1 and no
@@ -550,15 +547,14 @@ namespace PRIDALIN.DBPatch
                             int schemaIndex = dr.Table.Columns.IndexOf("Schema") + 1;
                             for (int col = schemaIndex; col < updatedateIndex; col++)
                             {
-                                databaseobject.CommandQuery = (dr[col]).ToString();
+                                databaseobject.CommandQuery = dr[col].ToString();
                                 databaseobject.DBVersion = dr["Version"].ToString();
                                 databaseobject.ObjectName = dr.Table.Columns[col].ColumnName;
-                                if (!String.IsNullOrWhiteSpace(databaseobject.CommandQuery.ToString()))
+                                if (!String.IsNullOrWhiteSpace(databaseobject.CommandQuery))
                                 {
                                     string execstatus = string.Empty;
                                     try
                                     {
-                                        string cmddbobject = databaseobject.ObjectName;
                                         AddToListBox(string.Format("Executing {0} script at DBPatch ID {1}...", databaseobject.ObjectName, dbpatchid));
                                         // The column header selects how the cell text becomes SQL.
                                         // See GetScriptFromTemplate.
@@ -568,7 +564,7 @@ namespace PRIDALIN.DBPatch
                                         execstatus = Database.ExecuteSQLQuery(sqlconnect,scriptexc,sqltransact);
                                         stopWatch.Stop();
                                         databaseobject.Duration = (decimal)stopWatch.Elapsed.TotalSeconds;
-                                        cmdupdatestatus += cmddbobject + ": " + execstatus + "\n";
+                                        cmdupdatestatus += databaseobject.ObjectName + ": " + execstatus + "\n";
                                     }
                                     catch (Exception ex)
                                     {
@@ -645,8 +641,8 @@ namespace PRIDALIN.DBPatch
                         cmd = new SqlCommand("INSERT INTO admin.DBVersionUpdate(VersionNo, UpdateDate, SystemVersion,Mode) VALUES(@versionno,@updatedate,@systemversion,@mode)", sqlconnect);
                         cmd.Parameters.AddWithValue("@versionno", versionno);
                         cmd.Parameters.AddWithValue("@updatedate", DateTime.Now.ToString());
-                        cmd.Parameters.AddWithValue("@systemversion", Convert.ToString(DatabaseSetting.SystemVersion) ?? string.Empty);
-                        cmd.Parameters.AddWithValue("@mode", Convert.ToString(DatabaseSetting.Mode) ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@systemversion", DatabaseSetting.SystemVersion ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@mode", DatabaseSetting.Mode ?? string.Empty);
                         cmd.ExecuteNonQuery();
                         foreach (string sheetupdate in sheetupdates)
                         {
@@ -661,13 +657,13 @@ namespace PRIDALIN.DBPatch
                     }
                 }
 
-                return result;
+                return 0;
             }
             catch (Exception ex)
             {
                 AddToListBox(ex.Message);
                 this.bWithError = true;
-                return result;
+                return 0;
             }
             finally
             {
@@ -774,7 +770,7 @@ namespace PRIDALIN.DBPatch
             string sqlquery = "SELECT TOP 1 VersionNo = VersionNo FROM admin.DBVersionUpdate WHERE Mode = @mode ORDER BY VersionNo DESC";
             cmd = new SqlCommand(sqlquery, sqlconnect);
             cmd.CommandType = CommandType.Text;
-            cmd.Parameters.AddWithValue("@mode", Convert.ToString(DatabaseSetting.Mode) ?? string.Empty);
+            cmd.Parameters.AddWithValue("@mode", DatabaseSetting.Mode ?? string.Empty);
             SqlDataReader dr = cmd.ExecuteReader();
             try
             {
@@ -841,7 +837,7 @@ namespace PRIDALIN.DBPatch
             }
             catch (Exception e)
             {
-                ErrorHandler(e.Message.ToString());
+                ErrorHandler(e.Message);
                 return false;
             }
         }
