@@ -466,9 +466,9 @@ namespace PRIDALIN.DBPatch
                     {
                         string[] columns = { "F1", "F2", "F3", "F4", "F5", "F6", "F7", "F8", "F9", "F10", "F11", "F12", "F13", "F14", "F15", "F16", "F17", "F18", "F19", "F22" };
                         // Production reads columns by position. The version test uses column F2,
-                        // since MANTISID is 2, and non-numeric cells count as 0. Rows whose F22 is
+                        // the Version column, and non-numeric cells count as 0. Rows whose F22 is
                         // '3' are always included, whatever their version.
-                        dataRead = SpreadSheets.RetrieveDataFromSpreadSheet(sheetpath, "DBPatchUpdate", " CInt(IIF( ISNUMERIC(F" + DBObjectCol.MANTISID + "),F" + DBObjectCol.MANTISID + ", 0)) >= " + versionno + " or F22 = '3'", columns, 0, sheetpassword, false);
+                        dataRead = SpreadSheets.RetrieveDataFromSpreadSheet(sheetpath, "DBPatchUpdate", " CInt(IIF( ISNUMERIC(F2),F2, 0)) >= " + versionno + " or F22 = '3'", columns, 0, sheetpassword, false);
                     }
                     else
                     {
@@ -627,11 +627,10 @@ namespace PRIDALIN.DBPatch
                 {
                     sqltransact.Dispose();
 
-                    // If the loop stopped early, the bar is forced to 100, since count*100/count
-                    // is always 100.
+                    // If the loop stopped early, the bar is forced to 100.
                     if (!(row > spreadsheetrowcount))
                     {
-                        backgroundWorker1.ReportProgress(spreadsheetrowcount * 100 / spreadsheetrowcount);
+                        backgroundWorker1.ReportProgress(100);
                     }
 
                     // The version record is written only when no script failed, so a rolled-back
